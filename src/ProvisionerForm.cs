@@ -632,9 +632,9 @@ namespace Solrelio.Identity.Provisioner
 				// Redirects are refused, so the certificate check always applies to the host that
 				// was actually contacted.
 				request.AllowAutoRedirect = false;
-				using (Stream stream = request.GetRequestStream()) { stream.Write(body, 0, body.Length); }
 				try
 				{
+					using (Stream stream = request.GetRequestStream()) { stream.Write(body, 0, body.Length); }
 					using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
 					using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
 					{
@@ -697,9 +697,9 @@ namespace Solrelio.Identity.Provisioner
 				request.Timeout = 20000;
 				request.ReadWriteTimeout = 20000;
 				request.AllowAutoRedirect = false;
-				using (Stream stream = request.GetRequestStream()) stream.Write(body, 0, body.Length);
 				try
 				{
+					using (Stream stream = request.GetRequestStream()) stream.Write(body, 0, body.Length);
 					using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
 					using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) return reader.ReadToEnd();
 				}
