@@ -457,6 +457,7 @@ namespace Solrelio.Identity.Provisioner
 				if (key == null) throw new InvalidOperationException("Esta estação não possui uma inscrição Solrelio-ID registrada.");
 				string cert = Convert.ToString(key.GetValue("ServerCertificateThumbprint", ""));
 				string root = Convert.ToString(key.GetValue("CaCertificateThumbprint", ""));
+				string issuer = Convert.ToString(key.GetValue("IssuerThumbprint", root));
 				string subject = Convert.ToString(key.GetValue("ClientSubject", ""));
 				string resource = Convert.ToString(key.GetValue("ResourceUri", ""));
 				string account = Convert.ToString(key.GetValue("LocalAccount", "SolrelioIdentity"));
@@ -475,7 +476,7 @@ namespace Solrelio.Identity.Provisioner
 					Append("Aviso: Falha ao notificar a API do Solrelio (" + remoteEx.Message + "). Prosseguindo com a limpeza local completa da estação...");
 				}
 
-				string script = BuildRemovalScript(cert, subject, resource, root, account);
+				string script = BuildRemovalScript(cert, subject, resource, issuer, account);
 				RunProcess("powershell.exe", "-NoLogo -NoProfile -NonInteractive -ExecutionPolicy Bypass -Command -", script, true);
 				RemoveCertificate(StoreName.My, cert); RemoveCertificate(StoreName.Root, root);
 				NativeMethods.DeleteLocalUser(account);
